@@ -3,6 +3,7 @@
 // With no code generation, an RPC method runs at once when called, which is right on the host.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Unity.Multiplayer.Tools.NetworkSimulator.Runtime;
 using UnityEngine;
 
@@ -91,13 +92,7 @@ namespace Unity.Netcode
             foreach (var b in Behaviours()) b.OnNetworkDespawn();
         }
 
-        List<NetworkBehaviour> Behaviours()
-        {
-            var all = new List<NetworkBehaviour>();
-            foreach (var c in gameObject.Components)
-                if (c is NetworkBehaviour b) all.Add(b);
-            return all;
-        }
+        NetworkBehaviour[] Behaviours() => gameObject.Components.OfType<NetworkBehaviour>().ToArray();
     }
 
     public abstract class NetworkBehaviour : MonoBehaviour

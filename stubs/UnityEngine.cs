@@ -6,6 +6,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 
 namespace UnityEngine
@@ -394,14 +395,7 @@ namespace UnityEngine
         internal static void Call(Component c, string method) =>
             c.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)?.Invoke(c, null);
 
-        static List<MonoBehaviour> Behaviours()
-        {
-            var all = new List<MonoBehaviour>();
-            foreach (var go in Scene)
-                foreach (var c in go.Components)
-                    if (c is MonoBehaviour b) all.Add(b);
-            return all;
-        }
+        static MonoBehaviour[] Behaviours() => Scene.SelectMany(go => go.Components.OfType<MonoBehaviour>()).ToArray();
 
         static bool Alive(Component c) => Scene.Contains(c.gameObject) && c.gameObject.Components.Contains(c);
     }
