@@ -48,11 +48,12 @@ namespace Unity.Services.Relay
 
         public Task<string> GetJoinCodeAsync(Guid allocationId)
         {
-            var code = new char[6];
-            for (int i = 0; i < code.Length; i++) code[i] = CodeChars[System.Random.Shared.Next(CodeChars.Length)];
+            var chars = new char[6];
+            for (int i = 0; i < chars.Length; i++) chars[i] = CodeChars[System.Random.Shared.Next(CodeChars.Length)];
+            string code = new string(chars);
             Directory.CreateDirectory(CodeFolder);
-            File.WriteAllText(Path.Combine(CodeFolder, new string(code)), allocationId.ToString());
-            return Task.FromResult(new string(code));
+            File.WriteAllText(Path.Combine(CodeFolder, code), allocationId.ToString());
+            return Task.FromResult(code);
         }
 
         // Only a code that this stand-in issued can be joined.
