@@ -35,8 +35,9 @@ public class NetHud : MonoBehaviour
     {
         nm.NetworkConfig.PlayerPrefab = PlayerPrefab;
         // Reuses a simulator already on the NetworkManager, so registering again does not add a
-        // second one.
-        _sim = nm.gameObject.GetComponent<NetworkSimulator>() ?? nm.gameObject.AddComponent<NetworkSimulator>();
+        // second one. The test is the engine's == null, which ?? would skip.
+        _sim = nm.gameObject.GetComponent<NetworkSimulator>();
+        if (_sim == null) _sim = nm.gameObject.AddComponent<NetworkSimulator>();
         _sim.ConnectionPreset = NetworkSimulatorPresets.None;
     }
 
@@ -64,8 +65,7 @@ public class NetHud : MonoBehaviour
             {
                 Register(nm);
                 // Enemies are spawned after StartHost, because Spawn needs a running server.
-                nm.StartHost();
-                SpawnEnemies();
+                if (nm.StartHost()) SpawnEnemies();
             }
             if (GUILayout.Button("CLIENT (join 127.0.0.1 — solo smoke only; Gate 0 uses RELAY below)", GUILayout.Height(40)))
             {

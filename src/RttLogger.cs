@@ -60,6 +60,9 @@ public class RttLogger : MonoBehaviour
 
     void CountWarps(NetworkManager nm)
     {
+        // Entries of despawned objects are dropped, so an ID reused later starts afresh.
+        foreach (var id in new List<ulong>(_lastPos.Keys))
+            if (!nm.SpawnManager.SpawnedObjects.ContainsKey(id)) _lastPos.Remove(id);
         foreach (var kvp in nm.SpawnManager.SpawnedObjects)
         {
             var netObj = kvp.Value;
@@ -81,8 +84,6 @@ public class RttLogger : MonoBehaviour
                     Debug.Log($"[Gate0] warp #{WarpsSeen}: {netObj.name} jumped {dist:F2} u in {Time.deltaTime * 1000f:F0} ms");
                 }
             }
-            // Entries for despawned objects are never removed from _lastPos. An ID reused later
-            // starts from a stale position.
             _lastPos[kvp.Key] = pos;
         }
     }
