@@ -81,7 +81,7 @@ public class PlayerCombat : NetworkBehaviour
 
         foreach (var enemy in DummyEnemy.All)
         {
-            Vector2 toEnemy = (Vector2)(enemy.transform.position - transform.position);
+            Vector2 toEnemy = enemy.transform.position - transform.position;
             if (toEnemy.magnitude > StrikeRange) continue;
             // Half the arc on each side of aim: a 100° arc accepts enemies up to 50° off the aim.
             if (Vector2.Angle(aim, toEnemy) > StrikeArcDegrees / 2f) continue;
@@ -101,7 +101,7 @@ public class PlayerCombat : NetworkBehaviour
         // The collider is removed so the visual quad cannot touch physics.
         Destroy(go.GetComponent<Collider>());
         go.transform.position = transform.position + (Vector3)(aim * StrikeRange * 0.6f);
-        go.transform.rotation = Quaternion.FromToRotation(Vector3.right, (Vector3)aim);
+        go.transform.rotation = Quaternion.FromToRotation(Vector3.right, aim);
         go.transform.localScale = new Vector3(StrikeRange, 0.5f, 1f);
         // Reading .material creates a per-object copy, which Destroy(go) discards along with the
         // quad.
