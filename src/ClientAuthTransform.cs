@@ -4,7 +4,7 @@ using Unity.Netcode.Components;
 public class ClientAuthTransform : NetworkTransform
 {
     /// <summary>
-    /// Returning false lets the owning client write its own position, which NetworkTransport then
+    /// Returning false lets the owning client write its own position, which NetworkTransform then
     /// replicates through the host to the others.
     /// </summary>
     protected override bool OnIsServerAuthoritative() => false;
